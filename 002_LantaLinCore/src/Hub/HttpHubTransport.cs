@@ -6,8 +6,8 @@ namespace LantaLin.Core.Hub;
 /// The hub's single outbound HTTP path, following redirects itself up to a bounded number of moves.
 /// </summary>
 public sealed class HttpHubTransport : IHubTransport {
-    public static HttpHubTransport Shared { get; } = new();
     public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(30);
+    public static HttpHubTransport Shared { get; } = new();
     private const int MostMoves = 5;
 
     private readonly HttpClient http;

@@ -41,7 +41,7 @@ public sealed class HubAgent {
         this.minimumGap = minimumGap ?? TimeSpan.FromSeconds(5);
         this.maximumBackoff = maximumBackoff ?? TimeSpan.FromMinutes(15);
         this.makeNudges = makeNudges ?? (
-            (settings) => new MqttNudges(settings, maximumWait: null, firstTry: null, making: null, resting: null, transport: null));
+            (settings) => new MqttNudges(settings));
         this.onCheckIn = onCheckIn ?? (_ => Task.CompletedTask);
         this.onListening = onListening ?? (_ => Task.CompletedTask);
         this.onEvent = onEvent ?? (_ => Task.CompletedTask);

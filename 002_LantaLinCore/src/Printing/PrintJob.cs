@@ -29,7 +29,7 @@ public record PrintJob(string Title, IReadOnlyList<Scanline> Rows, PrintSource S
 /// <summary>Why a print failed, with words for the user.</summary>
 public sealed partial class PrintFailure : Exception
 {
-  public enum Reason { NothingToPrint, TooLong, NotConnected, Refused, LostConnection, NoCompletion, NoPaper, StoppedByPrinter, UnknownPrinter }
+  public enum Reason { NothingToPrint, TooLong, NotConnected, Refused, LostConnection, NoCompletion, NoPaper, StoppedByPrinter, UnknownPrinter, NoPrinter }
 
   public Reason Why { get; }
   /// <summary>
@@ -50,6 +50,7 @@ public sealed partial class PrintFailure : Exception
     Reason.NoCompletion => "The printer never said the print finished. It may still have printed.",
     Reason.NoPaper => "The printer is out of paper, or its lid is open.",
     Reason.StoppedByPrinter => "The printer stopped the print: it ran out of paper, or its lid was opened. Load paper, close the lid and print again.",
+    Reason.NoPrinter => "This PC has no printer yet: add one on the Printers page.",
     _ => $"This PC has no printer called {printer}."
   };
 }

@@ -10,7 +10,7 @@ public static class PrintEnds
     /// <summary>Where a completed send is acknowledged.</summary>
     public static PrintEnd? From(Reply reply) => reply.Command switch
     {
-        0xAA => reply.Payload.Length > 0 && reply.Payload[0] == 0xFF ? PrintEnd.Failed : PrintEnd.Done,
+        0xAA => reply.Payload.Length > 0 && reply.Payload[0] == 0xFF ? PrintEnd.Stopped : PrintEnd.Finished,
         _ => null,
     };
 }
