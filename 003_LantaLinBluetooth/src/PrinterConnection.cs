@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using LantaLin.Core.Hub;
+using LantaLin.Core.Ports;
 using LantaLin.Core.Printing;
 using LantaLin.Core.Protocol;
 using Windows.Devices.Bluetooth;
@@ -186,7 +187,7 @@ internal sealed class PrinterConnection : IDisposable
             using (state.EnterScope())
             {
                 // A printer with no status reading yet counts as able to print.
-                return connected && !printing && status?.Problem is not PrinterProblem.Problem;
+                return connected && !printing && status?.Problem is not PrinterProblem.NoPaper;
             }
         }
     }
@@ -794,7 +795,7 @@ internal sealed class PrinterConnection : IDisposable
         if (status_ is { IsOutOfPaper: true } && readAt_ is { } seen && DateTimeOffset.Now - seen < FreshStatus)
         {
             Log("Out of paper, or its lid is open: not printing");
-            throw new PrintFailure(PrintFailure.Reason.OutOfPaper);
+            throw new PrintFailure(PrintFailure.Reason.NoPaper);
         }
 
         var intensity = PrintheadHeat.Intensity(Intensity, temperature);
@@ -831,16 +832,16 @@ internal sealed class PrinterConnection : IDisposable
         if (sending.Lost)
         {
             Log("Lost the printer mid-print");
-            var stopped = PrintEndNow == PrintEnd.RanOut;
+            var stopped = PrintEndNow == PrintEnd.Stopped;
             await CancelAsync();
-            throw new PrintFailure(stopped ? PrintFailure.Reason.RanOut : PrintFailure.Reason.Disconnected);
+            throw new PrintFailure(stopped ? PrintFailure.Reason.StoppedByPrinter : PrintFailure.Reason.LostConnection);
         }
 
-        if (PrintEndNow == PrintEnd.RanOut)
+        if (PrintEndNow == PrintEnd.Stopped)
         {
             Log($"The printer stopped the print with {sending.Sent} of {rows} rows sent");
             await CancelAsync();
-            throw new PrintFailure(PrintFailure.Reason.RanOut);
+            throw new PrintFailure(PrintFailure.Reason.StoppedByPrinter);
         }
 
         // Wait for the printer to say the print has ended: 25 rows a second, never under 55 s.
@@ -859,17 +860,17 @@ internal sealed class PrinterConnection : IDisposable
         {
             case PrintEnd.Finished:
                 break;
-            case PrintEnd.RanOut:
+            case PrintEnd.Stopped:
                 Log("The printer stopped the print after the last row was sent");
                 await CancelAsync();
-                throw new PrintFailure(PrintFailure.Reason.RanOut);
+                throw new PrintFailure(PrintFailure.Reason.StoppedByPrinter);
             case var _ when !IsConnected:
                 Log("Lost the printer before it said the print was done");
-                throw new PrintFailure(PrintFailure.Reason.Disconnected);
+                throw new PrintFailure(PrintFailure.Reason.LostConnection);
             default:
                 Log($"No print-complete notification {timeout.TotalSeconds:0} s after the last row");
                 await CancelAsync();
-                throw new PrintFailure(PrintFailure.Reason.Timeout);
+                throw new PrintFailure(PrintFailure.Reason.NoCompletion);
         }
 
         using (state.EnterScope())
@@ -926,7 +927,7 @@ internal sealed class PrinterConnection : IDisposable
                 paced = 0;
             }
 
-            if (PrintEndNow == PrintEnd.RanOut)
+            if (PrintEndNow == PrintEnd.Stopped)
             {
                 break;
             }
@@ -1195,7 +1196,7 @@ internal sealed class PrinterConnection : IDisposable
                     }
                 }
 
-                if (took && kind == PrintEnd.RanOut)
+                if (took && kind == PrintEnd.Stopped)
                 {
                     Log("The printer stopped the print: AA " + Words.Hex(reply.Payload));
                 }
@@ -1238,11 +1239,11 @@ internal sealed class PrinterConnection : IDisposable
             status = reading;
             readAt = now;
 
-            // Out of paper while waiting for the end ends the print as RanOut, unless an end has
+            // Out of paper while waiting for the end ends the print as Stopped, unless an end has
             // already been taken.
             if (awaitingEnd && printEnd is null && reading.IsOutOfPaper)
             {
-                printEnd = PrintEnd.RanOut;
+                printEnd = PrintEnd.Stopped;
                 ended = true;
             }
         }

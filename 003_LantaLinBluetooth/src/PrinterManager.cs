@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using LantaLin.Core.Hub;
+using LantaLin.Core.Ports;
 using LantaLin.Core.Printing;
 using LantaLin.Core.Protocol;
 
@@ -111,8 +112,8 @@ public sealed class PrinterManager : IDisposable
                 // A virtual printer always shows as Connected. A Bluetooth one without a
                 // connection shows as Off.
                 return [.. kept.Printers.Select(printer => !printer.IsVirtual
-                    ? connections.TryGetValue(printer.Id, out PrinterConnection? connection) ? connection.View(printer.Name, on) : new PrinterView(printer.Id, printer.Name, false, PrinterLink.Off)
-                    : new PrinterView(printer.Id, printer.Name, true, PrinterLink.Connected))];
+                    ? connections.TryGetValue(printer.Id, out PrinterConnection? connection) ? connection.View(printer.Name, on) : new PrinterView(printer.Id, printer.Name, false, PrinterLink.Off, null, null, false)
+                    : new PrinterView(printer.Id, printer.Name, true, PrinterLink.Connected, null, null, false))];
             }
         }
     }
@@ -390,9 +391,9 @@ public sealed class PrinterManager : IDisposable
             KeptPrinter? printer = id is null ? kept.Default : kept.Printer(id);
             if (printer is null)
             {
-                // A null id means the default was asked for and none exists: Unavailable. A named
-                // printer that isn't kept is Missing.
-                return id is null ? HubPrinterState.Unavailable : HubPrinterState.Missing;
+                // A null id means the default was asked for and none exists: NotNow. A named
+                // printer that isn't kept is Gone.
+                return id is null ? HubPrinterState.NotNow : HubPrinterState.Gone;
             }
             if (printer.IsVirtual)
             {
@@ -400,7 +401,7 @@ public sealed class PrinterManager : IDisposable
             }
             // Ready needs the radio on, a connection for the printer, and that connection able to
             // print right now.
-            return radio.IsOn && connections.TryGetValue(printer.Id, out PrinterConnection? connection) && connection.CanPrintNow ? HubPrinterState.Ready : HubPrinterState.Unavailable;
+            return radio.IsOn && connections.TryGetValue(printer.Id, out PrinterConnection? connection) && connection.CanPrintNow ? HubPrinterState.Ready : HubPrinterState.NotNow;
         }
     }
 
@@ -423,7 +424,7 @@ public sealed class PrinterManager : IDisposable
         }
         if (connection is null)
         {
-            throw new PrintFailure(PrintFailure.Reason.NotFound, 0, printer.Name);
+            throw new PrintFailure(PrintFailure.Reason.UnknownPrinter, 0, printer.Name);
         }
         // The job's own token goes to the connection. CancellationToken.None makes sure the
         // connection's PrintAsync is always started.
