@@ -4,8 +4,10 @@ using System.Net.Http;
 using System.Reflection;
 using Microsoft.Win32;
 using LantaLin.Bluetooth;
+using LantaLin.Core;
 using LantaLin.Core.Hub;
 using LantaLin.Core.History;
+using LantaLin.Core.Ports;
 using LantaLin.Core.Printing;
 using LantaLin.Core.Protocol;
 
@@ -221,7 +223,7 @@ internal sealed class AppModel : IDisposable
         catch (HubError e)
         {
             AppLog.Line($"Deciding {decision} for print {id}: {e.Message}");
-            if (e.Why == HubError.Reason.NotPendingHere) notifications.Forget(id);   // already decided, by you on another screen
+            if (e.Why == HubError.Reason.Gone) notifications.Forget(id);   // already decided, by you on another screen
         }
     }
 
@@ -236,7 +238,7 @@ internal sealed class AppModel : IDisposable
     {
         client = new HubClient(HubAddress, token);
         agent = new HubAgent(client, new HubPrinter(this), Version,
-            onCheckedIn: CheckedInAsync, onConnected: listening => { Listening = listening; Change(); return Task.CompletedTask; },
+            onCheckIn: CheckedInAsync, onListening: listening => { Listening = listening; Change(); return Task.CompletedTask; },
             onEvent: HubEventAsync);
         HubStatus = "Checking in…";
         agent.Start();
@@ -363,7 +365,7 @@ internal sealed class AppModel : IDisposable
         if (rows is null) throw new InvalidOperationException("Its picture has gone from History.");
         // Going through PrintAsync means the reprint gets its own History entry and the same
         // on-screen or printer choice as a fresh print.
-        await PrintAsync(new PrintJob(entry.Title, rows, PrintSource.Reprint, entry.Sender, printerId));
+        await PrintAsync(new PrintJob(entry.Title, rows, PrintSource.Window, entry.Sender, printerId));
     }
 
     private static void Open(Uri address)
@@ -405,7 +407,7 @@ internal static class Describe
     public static string Printer(PrinterView printer)
     {
         if (printer.IsVirtual) return "On screen";                            // it shows what is printed; there is nothing to be "not connected" at
-        if (printer.Link == PrinterLink.Unreachable) return "Not connected";
+        if (printer.Link == PrinterLink.Off) return "Not connected";
         if (printer.Link == PrinterLink.Connecting) return "Connecting…";
 
         // Battery is always listed once there is a status. For example: "Connected, out of paper,
@@ -413,10 +415,10 @@ internal static class Describe
         var parts = new List<string> { printer.Printing ? "Printing" : "Connected" };
         if (printer.Status is { } status)
         {
-            if (status.Problem == PrinterProblem.OutOfPaper) parts.Add("out of paper");
-            // A reading of 65 or more, or the TooHot problem, reads "too hot to print". From 55 up
+            if (status.Problem == PrinterProblem.NoPaper) parts.Add("out of paper");
+            // A reading of 65 or more, or the Overheated problem, reads "too hot to print". From 55 up
             // to 65 it reads "hot". The two never appear together.
-            if (status.Problem == PrinterProblem.TooHot || status.Temperature >= 65) parts.Add("too hot to print");
+            if (status.Problem == PrinterProblem.Overheated || status.Temperature >= 65) parts.Add("too hot to print");
             else if (status.Temperature >= 55) parts.Add("hot");
             parts.Add($"battery {status.Battery} %");
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using Microsoft.Toolkit.Uwp.Notifications;
 using LantaLin.Core.Hub;
 using LantaLin.Core.Printing;
@@ -57,13 +58,13 @@ internal sealed class HubNotifications
 
             if (Picture(print.Id, picture) is { } file) content.AddInlineImage(new Uri(file));
 
-            content.AddButton(Button("Print", print.Id, HubDecision.Allow));
+            content.AddButton(Button("Print", print.Id, HubDecision.Print));
             content.AddButton(Button("Deny", print.Id, HubDecision.Deny));
             // Guests are offered only Print and Deny. There is no lasting rule to keep for them.
             if (!print.From.IsGuest)
             {
-                content.AddButton(Button($"Always Print from {First(print.From.Name)}", print.Id, HubDecision.AllowForever));
-                content.AddButton(Button($"Block {First(print.From.Name)}", print.Id, HubDecision.DenyForever));
+                content.AddButton(Button($"Always Print from {First(print.From.Name)}", print.Id, HubDecision.Always));
+                content.AddButton(Button($"Block {First(print.From.Name)}", print.Id, HubDecision.Block));
             }
             // The same tag and group replace an earlier toast for this print rather than adding a
             // second one.

@@ -343,7 +343,7 @@ internal sealed class VirtualPaper : Window
         {
             // The copy carries the new printer and source. The job kept in the strip stays as it
             // was.
-            await this.model.PrintAsync(print.Job with { Printer = printerId, Source = PrintSource.Notice });
+            await this.model.PrintAsync(print.Job with { Printer = printerId, Source = PrintSource.Window });
         }
         catch (Exception e)
         {

@@ -69,7 +69,7 @@ public partial class HistoryPage : UserControl, IPage
     private static string Line(HistoryEntry entry) {
         string outcome = entry.Outcome switch {
             HistoryOutcome.Printed => "printed",
-            HistoryOutcome.Shown => "on screen",
+            HistoryOutcome.Simulated => "on screen",
             _ => "failed",
         };
         string times = entry.Count > 1 ? $", {entry.Count} times" : "";

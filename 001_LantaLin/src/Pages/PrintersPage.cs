@@ -2,6 +2,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using LantaLin.Bluetooth;
+using LantaLin.Core;
+using LantaLin.Core.Ports;
 using LantaLin.Core.Protocol;
 
 namespace LantaLin.Pages;
@@ -88,7 +90,7 @@ public partial class PrintersPage : UserControl, IPage
         DownButton.IsEnabled = index < model.Printers.Kept.Printers.Count - 1;
         FeedButton.Visibility = kept.IsVirtual ? Visibility.Collapsed : Visibility.Visible;
         // Feeding needs a live link to a real printer and no print under way.
-        FeedButton.IsEnabled = view.Link == PrinterLink.Printer && !view.Printing;
+        FeedButton.IsEnabled = view.Link == PrinterLink.Connected && !view.Printing;
         DefaultNote.Text = index == 0
             ? "Prints that name no printer come out here."
             : "Senders reach this one by its name; prints that name none go to the first printer.";
