@@ -1,4 +1,5 @@
 using System.Text.Json;
+using LantaLin.Core.Hub;
 using LantaLin.Core.Protocol;
 
 namespace LantaLin.Tests.Core;
@@ -62,5 +63,26 @@ public class KeptPrintersTests
         Assert.Equal(kept.OnOtherDevices, back.OnOtherDevices);
         Assert.True(back.VirtualPrinter!.IsVirtual);
         Assert.Null(back.VirtualPrinter.Address);
+    }
+
+    [Fact]
+    public void PrintersAreListedToTheHubInOrderWithTheirReadings()
+    {
+        var kept = new KeptPrinters();
+        kept.Add("a", 1, 100);
+        kept.AddVirtual("v");
+        var now = DateTimeOffset.UnixEpoch.AddHours(1);
+        var readings = new Dictionary<string, StatusReading>
+        {
+            ["a"] = new(new PrinterStatus(PrinterState.Standby, 40, 50, PrinterProblem.NoPaper), now.AddSeconds(-2.9)),
+            ["v"] = new(new PrinterStatus(PrinterState.Standby, 40, 50, null), now),
+            ["gone"] = new(new PrinterStatus(PrinterState.Standby, 40, 50, null), now),
+        };
+
+        var listed = HubPrinters.Listed(kept, readings, now);
+
+        Assert.Equal([("a", true, false), ("v", false, true)], listed.Select(each => (each.Id, each.IsDefault, each.IsVirtual)));
+        Assert.Equal(new HubReading(false, false, 50, false, 2), listed[0].Reading);
+        Assert.Null(listed[1].Reading);
     }
 }

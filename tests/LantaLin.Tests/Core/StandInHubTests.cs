@@ -59,6 +59,24 @@ public class StandInHubTests
         var prints = await web.GetFromJsonAsync<List<Dictionary<string, object?>>>("api/prints");
         Assert.Equal("printed", Assert.Single(prints!)["outcome"]?.ToString());
 
+        // A guest's print waits: it is previewed, decided and then printed.
+        var events = new List<HubEvent>();
+        var deciding = new HubAgent(new HubClient(new Uri(account.Hub), account.Token), printer, "1.0", onEvent: each => { events.Add(each); return Task.CompletedTask; });
+        Assert.Equal(HttpStatusCode.Created, (await web.PostAsync("api/prints?to=ann&from=bob&title=Guest", new ByteArrayContent(OneBitPng.Encode(Pictures.Rows(8))))).StatusCode);
+        Assert.Equal(new CheckIn.Done(0, 0, 1), await deciding.CheckInAsync());
+        var guest = Assert.Single(Assert.IsType<HubEvent.Waiting>(events[0]).New);
+        Assert.True(guest.From.IsGuest);
+        Assert.Equal(8, OneBitPng.Rows(await deciding.PreviewAsync(guest.Id)).Count);
+        await deciding.DecideAsync(guest.Id, HubDecision.Print);
+        Assert.Equal(HubError.Reason.Gone, (await Assert.ThrowsAsync<HubError>(() => deciding.DecideAsync(guest.Id, HubDecision.Deny))).Why);
+        Assert.Equal(new CheckIn.Done(1, 0, 0), await deciding.CheckInAsync());
+
+        // A link code is exchanged once.
+        var code = await (await web.PostAsJsonAsync("api/link-codes", new { handle = "ann" })).Content.ReadFromJsonAsync<Dictionary<string, object>>();
+        var linker = new HubClient(address);
+        Assert.Equal("ann", (await linker.LinkAsync(code!["code"].ToString()!, "PC2", "1.0")).Person.Handle);
+        Assert.Equal(HubError.Reason.LinkExpired, (await Assert.ThrowsAsync<HubError>(() => linker.LinkAsync(code["code"].ToString()!, "PC3", "1.0"))).Why);
+
         await new HubClient(new Uri(account.Hub), account.Token).UnlinkAsync();
         Assert.IsType<CheckIn.Unlinked>(await agent.CheckInAsync());
     }
