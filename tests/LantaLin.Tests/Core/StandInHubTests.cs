@@ -74,7 +74,10 @@ public class StandInHubTests
         // A link code is exchanged once.
         var code = await (await web.PostAsJsonAsync("api/link-codes", new { handle = "ann" })).Content.ReadFromJsonAsync<Dictionary<string, object>>();
         var linker = new HubClient(address);
-        Assert.Equal("ann", (await linker.LinkAsync(code!["code"].ToString()!, "PC2", "1.0")).Person.Handle);
+        var second = await linker.LinkAsync(code!["code"].ToString()!, "PC2", "1.0");
+        await new HubClient(address, second.Token).CheckAsync("1.0", [new HubListedPrinter("h1", "Hall", true)]);
+        var others = (await new HubClient(address, account.Token).CheckAsync("1.0")).OtherPrinters;
+        Assert.Equal(new HubOtherPrinter("Hall", "PC2"), Assert.Single(others!));
         Assert.Equal(HubError.Reason.LinkExpired, (await Assert.ThrowsAsync<HubError>(() => linker.LinkAsync(code["code"].ToString()!, "PC3", "1.0"))).Why);
 
         await new HubClient(new Uri(account.Hub), account.Token).UnlinkAsync();
