@@ -14,9 +14,7 @@ internal static class Words
         string.Join(":", Enumerable.Range(0, 6).Select(index => ((byte)(address >> (8 * (5 - index)))).ToString("X2")));
 
     /// <summary>Bytes as spaced hex pairs.</summary>
-    public static string Hex(byte[] bytes) => Convert.ToHexString(bytes) is var hex && hex.Length == 0
-        ? "(none)"
-        : string.Join(" ", hex.Chunk(2).Select(pair => new string(pair)));
+    public static string Hex(byte[] bytes) => bytes.Length == 0 ? "(none)" : BitConverter.ToString(bytes).Replace('-', ' ');
 
     /// <summary>The log line for a status whose problem changed.</summary>
     public static string Problem(PrinterStatus status) => status.Problem switch

@@ -63,7 +63,7 @@ public static class HubServer
         {
             using var body = new MemoryStream();
             await request.Body.CopyToAsync(body);
-            return await hub.SendAsync(to, from, title, printer, body.ToArray());
+            return hub.Send(to, from, title, printer, body.ToArray());
         });
         app.MapGet("/api/prints", () => hub.Prints());
     }
@@ -293,7 +293,7 @@ internal sealed class HubState(Uri address, string brokerUrl, MqttServer broker)
     /// allows, waiting for approval from anyone else, refused from a blocked sender. A sender the
     /// hub doesn't know is a guest.
     /// </summary>
-    public async Task<IResult> SendAsync(string to, string from, string? title, string? printer, byte[] png)
+    public IResult Send(string to, string from, string? title, string? printer, byte[] png)
     {
         if (Rows(png) is not { } rows)
         {
@@ -345,7 +345,7 @@ internal sealed class HubState(Uri address, string brokerUrl, MqttServer broker)
             }
         }
 
-        await Task.Run(() => Nudge(owner));
+        Nudge(owner);
         return Results.Created($"/api/prints/{id}", new { id, state = "ready" });
     }
 

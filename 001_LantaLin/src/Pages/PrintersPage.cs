@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using LantaLin.Bluetooth;
-using LantaLin.Core;
 using LantaLin.Core.Ports;
 using LantaLin.Core.Protocol;
 
