@@ -116,8 +116,8 @@ internal sealed class GattLink : IDisposable
         return !cancellation.IsCancellationRequested && await ReadServicesAsync();
     }
 
-    /// <summary>Writes a command packet to 0xAE01, with a response.</summary>
-    public Task<Written> SendAsync(byte[] bytes) => WriteAsync(command, bytes, GattWriteOption.WriteWithResponse);
+    /// <summary>Writes a command packet to 0xAE01, without a response: the printer refuses a write with one.</summary>
+    public Task<Written> SendAsync(byte[] bytes) => WriteAsync(command, bytes, GattWriteOption.WriteWithoutResponse);
 
     /// <summary>Writes a piece of a print row to 0xAE03, without a response.</summary>
     public Task<Written> WriteRowAsync(byte[] bytes) => WriteAsync(rows, bytes, GattWriteOption.WriteWithoutResponse);

@@ -54,12 +54,14 @@ public sealed class BluetoothAdapter
 public sealed class BluetoothLEDevice : IDisposable
 {
     private readonly SimulatedPrinter printer;
+    private int disposed;
 
     private BluetoothLEDevice(SimulatedPrinter printer)
     {
         this.printer = printer;
         BluetoothDeviceId = new BluetoothDeviceId(printer);
         printer.LinkChanged += OnLinkChanged;
+        printer.Hold();
     }
 
     public BluetoothDeviceId BluetoothDeviceId { get; }
@@ -91,5 +93,15 @@ public sealed class BluetoothLEDevice : IDisposable
 
     private void OnLinkChanged() => SimulatedBluetooth.Post(() => ConnectionStatusChanged?.Invoke(this, this));
 
-    public void Dispose() => printer.LinkChanged -= OnLinkChanged;
+    /// <summary>Closing the last device opened on the printer ends its link, as on Windows: it advertises again.</summary>
+    public void Dispose()
+    {
+        if (Interlocked.Exchange(ref disposed, 1) == 1)
+        {
+            return;
+        }
+
+        printer.LinkChanged -= OnLinkChanged;
+        printer.LetGo();
+    }
 }

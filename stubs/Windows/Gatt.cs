@@ -99,10 +99,19 @@ public sealed class GattCharacteristic
         return Task.FromResult(GattCommunicationStatus.Success);
     }
 
-    /// <summary>Throws ObjectDisposedException on a handle of an earlier connection, as Windows does.</summary>
+    /// <summary>
+    /// Throws ObjectDisposedException on a handle of an earlier connection, as Windows does. The
+    /// printer's 0xAE01 and 0xAE03 take writes without a response only: one with a response
+    /// comes back as a protocol error.
+    /// </summary>
     public Task<GattWriteResult> WriteValueWithResultAsync(IBuffer value, GattWriteOption option)
     {
         printer.Check(generation);
+        if (option == GattWriteOption.WriteWithResponse && (Uuid == SimulatedPrinter.Commands || Uuid == SimulatedPrinter.RowData))
+        {
+            return Task.FromResult(new GattWriteResult(GattCommunicationStatus.ProtocolError));
+        }
+
         return Task.FromResult(new GattWriteResult(printer.Write(Uuid, value.ToArray()) ? GattCommunicationStatus.Success : GattCommunicationStatus.Unreachable));
     }
 }

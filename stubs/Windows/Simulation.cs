@@ -161,7 +161,8 @@ public static class SimulatedBluetooth
 
 /// <summary>
 /// One simulated MXW01: it answers the packets written to 0xAE01 on 0xAE02 from what it received
-/// and its state, keeps the rows written to 0xAE03, and prints them at its own pace.
+/// and its state, keeps the rows written to 0xAE03, and prints them at its own pace. Once its
+/// buffer is full (AE 00) it throws away the rows written to it, until it has emptied (AE 10).
 /// </summary>
 public sealed class SimulatedPrinter
 {
@@ -182,12 +183,10 @@ public sealed class SimulatedPrinter
     private bool connected;
     private int generation;
     private int paper = 100_000;
+    private int devices;
 
-    // The print under way: how many rows it asked for, how many came out, whether the rows are
-    // all sent, and whether it said its buffer is full.
+    // The print under way: whether the rows are all sent, and whether it said its buffer is full.
     private bool printing;
-    private int expected;
-    private int printed;
     private bool flushed;
     private bool full;
 
@@ -238,7 +237,10 @@ public sealed class SimulatedPrinter
     /// <summary>How much paper it has fed, in all.</summary>
     public int Fed { get; private set; }
 
-    /// <summary>Every print row written to it, as it arrived: 48 bytes, the first dot in the lowest bit.</summary>
+    /// <summary>
+    /// Every print row it kept, as it arrived: 48 bytes, the first dot in the lowest bit. Rows
+    /// written while its buffer was full were thrown away.
+    /// </summary>
     public IReadOnlyList<byte[]> Rows
     {
         get { using (gate.EnterScope()) return [.. rows]; }
@@ -268,6 +270,30 @@ public sealed class SimulatedPrinter
         }
 
         LinkChanged?.Invoke();
+    }
+
+    /// <summary>A device opened on it holds its link.</summary>
+    internal void Hold()
+    {
+        using (gate.EnterScope())
+        {
+            devices++;
+        }
+    }
+
+    /// <summary>A device closed: the last one ends the link.</summary>
+    internal void LetGo()
+    {
+        bool last;
+        using (gate.EnterScope())
+        {
+            last = --devices == 0;
+        }
+
+        if (last)
+        {
+            Drop();
+        }
     }
 
     /// <summary>Windows connects it again by itself: the handles of the earlier connection are disposed.</summary>
@@ -387,7 +413,7 @@ public sealed class SimulatedPrinter
                     break;
                 }
 
-                (printing, expected, printed, flushed, full) = (true, BinaryPrimitives.ReadUInt16LittleEndian(payload), 0, false, false);
+                (printing, flushed, full) = (true, false, false);
                 buffer.Clear();
                 partial.Clear();
                 Reply(0xA9, [0x00]);
@@ -422,6 +448,11 @@ public sealed class SimulatedPrinter
         {
             var row = partial.GetRange(0, RowBytes).ToArray();
             partial.RemoveRange(0, RowBytes);
+            if (full)
+            {
+                continue;
+            }
+
             rows.Add(row);
             buffer.Enqueue(row);
             if (buffer.Count >= BufferRows && !full)
@@ -460,7 +491,6 @@ public sealed class SimulatedPrinter
 
                     buffer.Dequeue();
                     paper--;
-                    printed++;
                     owed--;
                 }
 
@@ -471,7 +501,7 @@ public sealed class SimulatedPrinter
                     Reply(0xAE, [0x10]);
                 }
 
-                if (flushed && printed >= expected)
+                if (flushed && buffer.Count == 0)
                 {
                     printing = false;
                     Reply(0xAA, [0x00]);

@@ -89,6 +89,18 @@ public sealed class PrinterManagerTests : IDisposable
     }
 
     [Fact]
+    public async Task AFullPrinterPausesTheRowsSoFewAreLost()
+    {
+        var printer = SimulatedBluetooth.AddPrinter("MXW01-A", 0xA1, -50);
+        (printer.RowsPerSecond, printer.BufferRows) = (300, 25);
+        var (connected, kept) = await ConnectedAsync(printer);
+
+        await connected.PrintAsync(Job(160), kept, CancellationToken.None);
+
+        Assert.InRange(printer.Rows.Count, 161 - 15, 161);
+    }
+
+    [Fact]
     public async Task PaperMissingOrRunningOutFailsThePrint()
     {
         var printer = SimulatedBluetooth.AddPrinter("MXW01-A", 0xA1, -50);
