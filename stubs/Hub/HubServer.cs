@@ -1,5 +1,6 @@
-// Stand-in for the print hub: the HTTP calls HubClient makes, the pairing page, and an MQTT broker
-// that nudges a device when a print becomes ready for it. All state is kept in memory.
+// Stand-in for the print hub: the HTTP calls HubClient makes, the pairing and inbox pages, and an
+// MQTT broker that nudges a device when a print comes for it or becomes ready. All state is kept
+// in memory.
 using System.Buffers.Binary;
 using System.Net;
 using System.Security.Cryptography;
@@ -66,6 +67,7 @@ public static class HubServer
             return hub.Send(to, from, title, printer, body.ToArray());
         });
         app.MapGet("/api/prints", () => hub.Prints());
+        app.MapGet("/hub", () => Results.Content(hub.Inbox(), "text/html"));
     }
 
     private sealed class BrokerService(MqttServer broker) : IHostedService
@@ -302,6 +304,7 @@ internal sealed class HubState(Uri address, string brokerUrl, MqttServer broker)
 
         Person? owner;
         string id;
+        string state;
         using (gate.EnterScope())
         {
             if (!people.TryGetValue(to, out owner))
@@ -338,15 +341,12 @@ internal sealed class HubState(Uri address, string brokerUrl, MqttServer broker)
                 Reason = ready ? null : guest ? $"{from} is a guest" : $"{sender!.Name} isn't one of your allowed senders",
             };
             prints.Add(print);
-            id = print.Id;
-            if (!ready)
-            {
-                return Results.Created($"/api/prints/{print.Id}", new { id = print.Id, state = print.State });
-            }
+            (id, state) = (print.Id, print.State);
         }
 
+        // A waiting print nudges too: the owner approves it from the device.
         Nudge(owner);
-        return Results.Created($"/api/prints/{id}", new { id, state = "ready" });
+        return Results.Created($"/api/prints/{id}", new { id, state });
     }
 
     /// <summary>Every print, with what became of it.</summary>
@@ -366,6 +366,25 @@ internal sealed class HubState(Uri address, string brokerUrl, MqttServer broker)
                 each.Error,
                 each.ClaimedBy,
             }).ToList());
+        }
+    }
+
+    /// <summary>The inbox page: every print, newest first, with who sent it, to whom, and what became of it.</summary>
+    public string Inbox()
+    {
+        static string Cell(string? text) => $"<td>{WebUtility.HtmlEncode(text)}</td>";
+        using (gate.EnterScope())
+        {
+            var rows = Enumerable.Reverse(prints).Select(each => "<tr>" + Cell(each.From.Name) + Cell("@" + each.Owner.Handle) + Cell(each.Title)
+                + Cell(each.PrinterName) + Cell(each.State == "waiting" ? $"waiting: {each.Reason}" : each.State)
+                + Cell(each.Error is null ? each.Outcome : $"{each.Outcome}: {each.Error}") + "</tr>\n");
+            return $"""
+                <!doctype html><title>Inbox</title>
+                <h1>Inbox</h1>
+                <table>
+                <tr><th>From</th><th>To</th><th>Title</th><th>Printer</th><th>State</th><th>Outcome</th></tr>
+                {string.Concat(rows)}</table>
+                """;
         }
     }
 
@@ -425,7 +444,7 @@ internal sealed class HubState(Uri address, string brokerUrl, MqttServer broker)
         print.Reason,
     };
 
-    /// <summary>Publishes on the topic of each device a ready print of <paramref name="owner"/> may go to.</summary>
+    /// <summary>Publishes on the topic of each device a print of <paramref name="owner"/> may go to.</summary>
     private void Nudge(Person owner)
     {
         List<string> topics;
