@@ -1036,7 +1036,7 @@ internal sealed class PrinterConnection : IDisposable
             return temperature;
         }
 
-        Log($"Printhead {temperature} °C: waiting for it to cool to {65} °C");
+        Log($"Printhead {temperature} °C: waiting for it to cool below {65} °C");
         var clock = Stopwatch.StartNew();
         while (IsConnected && PrintheadHeat.MustCool(temperature) && clock.Elapsed < PrintheadHeat.LongestWait)
         {

@@ -124,8 +124,16 @@ public sealed class HubClient
         {
             response = await _transport.SendAsync(request, cancellation);
             // Reading the body is inside the try, so a failure partway through it is also reported
-            // as unreachable.
-            data = await response.Content.ReadAsByteArrayAsync(cancellation);
+            // as unreachable; the response is let go first, as nothing below will dispose it.
+            try
+            {
+                data = await response.Content.ReadAsByteArrayAsync(cancellation);
+            }
+            catch
+            {
+                response.Dispose();
+                throw;
+            }
         }
         catch (HubError)
         {

@@ -39,10 +39,10 @@ public static class PrintheadHeat
     public const int Cool = 25;
 
     /// <summary>
-    /// Whether a plausible reading is over <see cref="TooHot"/>.
+    /// Whether a plausible reading is at or over <see cref="TooHot"/>.
     /// </summary>
     public static bool MustCool(int? temperature) =>
-        temperature is int reading && Plausible(reading) && reading > TooHot;
+        temperature is int reading && Plausible(reading) && reading >= TooHot;
 
     private static bool Plausible(int temperature) => temperature >= 0 && temperature <= 120;
 

@@ -54,8 +54,8 @@ public class PngAndProtocolTests
         Assert.Equal(100, PrintheadHeat.Intensity(150, 20));
         Assert.Equal(0, PrintheadHeat.Intensity(80, 90));
         Assert.Equal(70, PrintheadHeat.Intensity(70, 200));
-        Assert.True(PrintheadHeat.MustCool(66));
-        Assert.False(PrintheadHeat.MustCool(65));
+        Assert.True(PrintheadHeat.MustCool(65));
+        Assert.False(PrintheadHeat.MustCool(64));
         Assert.Equal(PrintheadHeat.Range.Hot, PrintheadHeat.RangeOf(55));
         Assert.Equal(PrintheadHeat.Range.TooHot, PrintheadHeat.RangeOf(20, overheated: true));
     }
