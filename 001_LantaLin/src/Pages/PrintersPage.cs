@@ -209,7 +209,8 @@ public partial class PrintersPage : UserControl, IPage
         }
         finally
         {
-            // Cleared before Refresh so Add comes back on; this runs even if the search throws.
+            // Let go and cleared before Refresh so Add comes back on; this runs even if the search throws.
+            adding?.Dispose();
             adding = null;
             CancelAddButton.Visibility = Visibility.Collapsed;
             Refresh();
