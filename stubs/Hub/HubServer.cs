@@ -46,7 +46,7 @@ public static class HubServer
     {
         app.MapPost("/api/device/pair", (PairRequest ask) => hub.Pair(ask));
         app.MapPost("/api/device/pair/token", (TokenRequest ask) => hub.PairToken(ask.DeviceCode));
-        app.MapGet("/pair", (string? code) => Results.Content(HubState.PairingPage(code ?? "", null), "text/html"));
+        app.MapGet("/pair", (string? code) => Results.Content(HubState.PairingPage(code ?? "", null), "text/html; charset=utf-8"));
         app.MapPost("/pair", async (HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
@@ -67,7 +67,7 @@ public static class HubServer
             return hub.Send(to, from, title, printer, body.ToArray());
         });
         app.MapGet("/api/prints", () => hub.Prints());
-        app.MapGet("/hub", () => Results.Content(hub.Inbox(), "text/html"));
+        app.MapGet("/hub", () => Results.Content(hub.Inbox(), "text/html; charset=utf-8"));
     }
 
     private sealed class BrokerService(MqttServer broker) : IHostedService
@@ -138,11 +138,11 @@ internal sealed class HubState(Uri address, string brokerUrl, MqttServer broker)
             var pairing = pairings.FirstOrDefault(each => string.Equals(each.UserCode, code.Trim(), StringComparison.OrdinalIgnoreCase));
             if (pairing is null || pairing.Used || pairing.Expires < DateTimeOffset.UtcNow || handle.Trim().Length == 0)
             {
-                return Results.Content(PairingPage(code, "That code isn't waiting here, or who you are is missing."), "text/html", statusCode: 404);
+                return Results.Content(PairingPage(code, "That code isn't waiting here, or who you are is missing."), "text/html; charset=utf-8", statusCode: 404);
             }
 
             pairing.ConfirmedBy = PersonLocked(handle.Trim(), name);
-            return Results.Content(PairingPage(code, $"Confirmed: {pairing.Name} prints for @{pairing.ConfirmedBy.Handle} now."), "text/html");
+            return Results.Content(PairingPage(code, $"Confirmed: {pairing.Name} prints for @{pairing.ConfirmedBy.Handle} now."), "text/html; charset=utf-8");
         }
     }
 
