@@ -508,7 +508,7 @@ internal sealed class PrinterConnection : IDisposable
 
         // The firmware version first, then the status.
         var version = await AskAsync(Commands.GetVersion(), 0xB1, StatusWait);
-        var status = await AskAsync(Commands.GetStatus(), 0xA1, StatusWait) is not null;
+        var statusAnswered = await AskAsync(Commands.GetStatus(), 0xA1, StatusWait) is not null;
 
         var windowsSaysConnected = opened.IsConnected;
 
@@ -527,7 +527,7 @@ internal sealed class PrinterConnection : IDisposable
             {
                 // An unanswered first status counts as one miss, so a single further miss in
                 // TendAsync opens it again.
-                unanswered = status ? 0 : 1;
+                unanswered = statusAnswered ? 0 : 1;
             }
         }
 
@@ -541,7 +541,7 @@ internal sealed class PrinterConnection : IDisposable
         var firmware = version is null
             ? ""
             : ", firmware " + Encoding.ASCII.GetString(version.Where(value => value != 0).ToArray());
-        Log($"Connected in {clock.Elapsed.TotalSeconds:0.0} s: {opened.MaxWrite}-byte writes{firmware}{(status ? "" : ", no answer to a status request yet")}");
+        Log($"Connected in {clock.Elapsed.TotalSeconds:0.0} s: {opened.MaxWrite}-byte writes{firmware}{(statusAnswered ? "" : ", no answer to a status request yet")}");
         hooks.Connected(this);
         return true;
     }
@@ -658,7 +658,7 @@ internal sealed class PrinterConnection : IDisposable
     // services to be read again.
     private void OnConnectionChanged(GattLink from, bool isConnected)
     {
-        string? event_ = null;
+        string? happened = null;
         using (state.EnterScope())
         {
             // Callbacks from a link that has since been replaced are ignored.
@@ -676,7 +676,7 @@ internal sealed class PrinterConnection : IDisposable
                     connected = false;
                     droppedAt = DateTimeOffset.Now;
                     heardSince = null;
-                    event_ = "Disconnected";
+                    happened = "Disconnected";
                 }
                 else if (stale)
                 {
@@ -690,16 +690,16 @@ internal sealed class PrinterConnection : IDisposable
             {
                 dropped = false;
                 stale = true;
-                event_ = "Windows connected it again by itself: reading its services again";
+                happened = "Windows connected it again by itself: reading its services again";
             }
         }
 
-        if (event_ is null)
+        if (happened is null)
         {
             return;
         }
 
-        Log(event_);
+        Log(happened);
         Changed();
     }
 
@@ -775,14 +775,14 @@ internal sealed class PrinterConnection : IDisposable
         var temperature = await TemperatureForPrintAsync(cancellation);
 
         GattLink? current;
-        PrinterStatus? status_;
-        DateTimeOffset? readAt_;
+        PrinterStatus? lastStatus;
+        DateTimeOffset? lastReadAt;
         using (state.EnterScope())
         {
             // A link that is there but not connected counts as no link.
             current = connected ? link : null;
-            status_ = status;
-            readAt_ = readAt;
+            lastStatus = status;
+            lastReadAt = readAt;
         }
 
         if (current is null)
@@ -792,7 +792,7 @@ internal sealed class PrinterConnection : IDisposable
 
         // Out of paper (or its lid open: the same report) is known already, and writing the
         // print over again changes nothing but how long this takes to say so.
-        if (status_ is { IsOutOfPaper: true } && readAt_ is { } seen && DateTimeOffset.Now - seen < FreshStatus)
+        if (lastStatus is { IsOutOfPaper: true } && lastReadAt is { } seen && DateTimeOffset.Now - seen < FreshStatus)
         {
             Log("Out of paper, or its lid is open: not printing");
             throw new PrintFailure(PrintFailure.Reason.NoPaper);
@@ -953,9 +953,9 @@ internal sealed class PrinterConnection : IDisposable
         }
 
         var elapsed = clock.Elapsed;
-        var sending_ = elapsed - waiting;
+        var sendingTime = elapsed - waiting;
         // The floor keeps a send of no time from dividing by zero.
-        var rate = sent / Math.Max(0.001, sending_.TotalSeconds);
+        var rate = sent / Math.Max(0.001, sendingTime.TotalSeconds);
         // Reads the counters atomically.
         var full = Interlocked.CompareExchange(ref fullCount, 0, 0);
         var emptied = Interlocked.CompareExchange(ref emptiedCount, 0, 0);
@@ -1221,7 +1221,7 @@ internal sealed class PrinterConnection : IDisposable
         }
 
         var now = DateTimeOffset.Now;
-        var start = false;
+        var ignoredProblem = false;
         var ended = false;
 
         PrinterProblem? before;
@@ -1232,7 +1232,7 @@ internal sealed class PrinterConnection : IDisposable
             if (reading.Problem is not null && now < problemsIgnoredUntil)
             {
                 reading = reading with { Problem = null };
-                start = true;
+                ignoredProblem = true;
             }
 
             before = status?.Problem;
@@ -1248,7 +1248,7 @@ internal sealed class PrinterConnection : IDisposable
             }
         }
 
-        if (start)
+        if (ignoredProblem)
         {
             Log("Ignoring the problem in the status straight after a print");
         }

@@ -637,21 +637,21 @@ public sealed class PrinterManager : IDisposable
             {
                 connection = connections.Values.FirstOrDefault(each => each.Address == heard.Address);
             }
-            else if (search is { } searching2)
+            else if (search is { } current)
             {
                 // Once a printer has been chosen, further hearings for this search are dropped.
-                if (!searching2.Listening)
+                if (!current.Listening)
                 {
                     return;
                 }
                 PrinterChoice<ulong>.Verdict verdict = choice.Heard(heard.Address, heard.Rssi);
                 // Only the first hearing of an address is logged. Later hearings just replace what
                 // was heard from it.
-                bool first = !searching2.Heard.ContainsKey(heard.Address);
-                searching2.Heard[heard.Address] = heard;
+                bool first = !current.Heard.ContainsKey(heard.Address);
+                current.Heard[heard.Address] = heard;
                 if (verdict is PrinterChoice<ulong>.Verdict.StartListening)
                 {
-                    searching = searching2;
+                    searching = current;
                     note = $"Heard {described}: listening for others nearby";
                 }
                 else if (first)

@@ -185,7 +185,7 @@ public sealed class HubClient
         try
         {
             // Empty data, JSON null, a non-object, or an error that is not a string all give null.
-            return JsonNode.Parse(data) is JsonObject databse && databse["error"] is JsonValue error && error.TryGetValue(out string? message) ? message : null;
+            return JsonNode.Parse(data) is JsonObject answer && answer["error"] is JsonValue error && error.TryGetValue(out string? message) ? message : null;
         }
         catch (JsonException)
         {

@@ -67,17 +67,15 @@ namespace LantaLin.Core.Hub
                 return null;
             }
 
-            var request = answeredFrom;
-
-            if (string.Equals(request.Host, hub.Host, StringComparison.OrdinalIgnoreCase)
-                && Port(request) == Port(hub))
+            if (string.Equals(answeredFrom.Host, hub.Host, StringComparison.OrdinalIgnoreCase)
+                && Port(answeredFrom) == Port(hub))
             {
                 return null;
             }
 
             // Keeps the hub's path and query and swaps only host and port; -1 means the default
             // port.
-            var moved = new UriBuilder(hub) { Scheme = Uri.UriSchemeHttps, Host = request.Host.ToLowerInvariant(), Port = Port(request) ?? -1 };
+            var moved = new UriBuilder(hub) { Scheme = Uri.UriSchemeHttps, Host = answeredFrom.Host.ToLowerInvariant(), Port = Port(answeredFrom) ?? -1 };
 
             return moved.Uri;
         }

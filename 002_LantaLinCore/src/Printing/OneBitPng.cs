@@ -103,20 +103,20 @@ public static class OneBitPng
       past = up;
       up = prior;
 
-      for(var at2 = 0; at2 < RowBytes; at2++)
+      for(var column = 0; column < RowBytes; column++)
       {
         // With under eight bits a pixel, the filters step one byte, so left is the byte before.
         // Bytes before the start of the row count as 0.
-        var left = at2 > 0 ? past[at2 - 1] : 0;
-        var above = up[at2];
-        var upperLeft = at2 > 0 ? up[at2 - 1] : 0;
-        past[at2] = filter switch
+        var left = column > 0 ? past[column - 1] : 0;
+        var above = up[column];
+        var upperLeft = column > 0 ? up[column - 1] : 0;
+        past[column] = filter switch
         {
-          0 => stored[at2],
-          1 => (byte)(stored[at2] + left),
-          2 => (byte)(stored[at2] + above),
-          3 => (byte)(stored[at2] + ((left + above) / 2)),
-          4 => (byte)(stored[at2] + Paeth(left, above, upperLeft)),
+          0 => stored[column],
+          1 => (byte)(stored[column] + left),
+          2 => (byte)(stored[column] + above),
+          3 => (byte)(stored[column] + ((left + above) / 2)),
+          4 => (byte)(stored[column] + Paeth(left, above, upperLeft)),
           _ => throw new FormatException($"An unknown row filter, {filter}.")
         };
       }

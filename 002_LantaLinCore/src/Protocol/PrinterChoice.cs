@@ -49,16 +49,16 @@ public sealed class PrinterChoice<TId> where TId : notnull
 
         // A reading of 127 ranks below every other reading, so that printer wins only if nothing
         // else was heard.
-        var index = rssi == 127 ? int.MinValue : rssi;
+        var strength = rssi == 127 ? int.MinValue : rssi;
 
         // A printer heard again keeps its strongest reading and does not add an entry.
         if (heard.FindIndex(each => EqualityComparer<TId>.Default.Equals(each.Id, id)) is >= 0 and var at)
         {
-            heard[at] = (id, Math.Max(heard[at].Rssi, index));
+            heard[at] = (id, Math.Max(heard[at].Rssi, strength));
             return new Verdict.KeepListening();
         }
 
-        heard.Add((id, index));
+        heard.Add((id, strength));
         // Only the first new printer heard opens the window; later ones join it.
         return heard.Count == 1
             ? new Verdict.StartListening()
