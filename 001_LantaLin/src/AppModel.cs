@@ -418,7 +418,7 @@ internal static class Describe
             if (status.Problem == PrinterProblem.NoPaper) parts.Add("out of paper");
             // A reading of 65 or more, or the Overheated problem, reads "too hot to print". From 55 up
             // to 65 it reads "hot". The two never appear together.
-            if (status.Problem == PrinterProblem.Overheated || status.Temperature >= 65) parts.Add("too hot to print");
+            if (status.Problem == PrinterProblem.Overheated || status.Temperature >= PrintheadHeat.TooHot) parts.Add("too hot to print");
             else if (status.Temperature >= 55) parts.Add("hot");
             parts.Add($"battery {status.Battery} %");
         }

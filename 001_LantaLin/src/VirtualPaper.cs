@@ -216,7 +216,7 @@ internal sealed class VirtualPaper : Window
         var piece = new Image
         {
             Source = PrintPictures.From(job.Rows, this.Pixels(), Colors.Transparent),
-            Width = Dip(384, scale), Height = Dip(job.Rows.Count, scale),   // Dots up or down, never re-interpolated: the source is already at this window's own density (see Pixels).
+            Width = Dip(Scanline.Dots, scale), Height = Dip(job.Rows.Count, scale),   // Dots up or down, never re-interpolated: the source is already at this window's own density (see Pixels).
             Stretch = Stretch.Fill,
             Cursor = Cursors.Hand,
             Tag = job,
@@ -242,7 +242,7 @@ internal sealed class VirtualPaper : Window
     /// and below it.</summary>
     private static FrameworkElement CutLine(double scale) => new Line
     {
-        X1 = 0, X2 = Dip(384, scale),
+        X1 = 0, X2 = Dip(Scanline.Dots, scale),
         Stroke = new SolidColorBrush(Color.FromArgb(128, 36, 36, 38)),
         StrokeThickness = Math.Max(1, scale),                 // A hairline on a 2x screen rather than a blur of one drawn at low density.
         StrokeDashArray = [4, 4],

@@ -888,7 +888,7 @@ internal sealed class PrinterConnection : IDisposable
     private async Task<Sending> SendRowsAsync(GattLink current, IReadOnlyList<Scanline> rows)
     {
         // Pieces are sized from 48 bytes and the link's largest write.
-        var piece = GattLink.PieceSize(48, current.MaxWrite);
+        var piece = GattLink.PieceSize(Scanline.ByteCount, current.MaxWrite);
         var clock = Stopwatch.StartNew();
         var pace = Stopwatch.StartNew();
         var waiting = TimeSpan.Zero;
@@ -1036,7 +1036,7 @@ internal sealed class PrinterConnection : IDisposable
             return temperature;
         }
 
-        Log($"Printhead {temperature} °C: waiting for it to cool below {65} °C");
+        Log($"Printhead {temperature} °C: waiting for it to cool below {PrintheadHeat.TooHot} °C");
         var clock = Stopwatch.StartNew();
         while (IsConnected && PrintheadHeat.MustCool(temperature) && clock.Elapsed < PrintheadHeat.LongestWait)
         {

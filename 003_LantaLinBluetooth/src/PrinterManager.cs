@@ -474,7 +474,7 @@ public sealed class PrinterManager : IDisposable
         }
         if (full)
         {
-            Log("Not adding a printer: this PC keeps 10 already");
+            Log($"Not adding a printer: this PC keeps {KeptPrinters.Most} already");
             return null;
         }
         if (!radio.IsOn)

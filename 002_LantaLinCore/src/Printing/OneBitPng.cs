@@ -10,7 +10,7 @@ using LantaLin.Core.Protocol;
 public static class OneBitPng
 {
   /// <summary>Bytes in one row of 384 dots.</summary>
-  private const int RowBytes = 384 / 8;
+  private const int RowBytes = Scanline.ByteCount;
 
   /// <summary>The eight bytes at the front of every png on the earth.</summary>
   private static readonly byte[] Signature = [137, 80, 78, 71, 13, 10, 26, 10];
@@ -63,12 +63,12 @@ public static class OneBitPng
         if(length != 13) throw new FormatException("A broken header.");
         var width = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(chunk);
         var rowCount = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(chunk[4..]);
-        if(width != 384) throw new FormatException($"Not {384} wide: {width}.");
+        if(width != Scanline.Dots) throw new FormatException($"Not {Scanline.Dots} wide: {width}.");
         if(chunk[8] != 1 || chunk[9] != 0) throw new FormatException("Not 1-bit greyscale.");
         if(chunk[12] != 0) throw new FormatException("Interlaced.");
         if(rowCount == 0) throw new FormatException("Empty.");
-        // 8000 rows is a metre at eight rows a millimetre, the same as PrintJob.MaxRows.
-        if(rowCount > 8000) throw new FormatException("Longer than 1 m.");
+        // PrintJob.MaxRows, 8000 rows, is a metre at eight rows a millimetre.
+        if(rowCount > PrintJob.MaxRows) throw new FormatException("Longer than 1 m.");
         height = (int) rowCount;
         haveHeader = true;
       }
@@ -147,7 +147,7 @@ public static class OneBitPng
     using(var zlib = new System.IO.Compression.ZLibStream(data, System.IO.Compression.CompressionLevel.SmallestSize, leaveOpen: true)) zlib.Write(pictures);
 
     var header = new byte[13];
-    System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(header, 384);
+    System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(header, Scanline.Dots);
     System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(header.AsSpan(4), (uint) rows.Count);
     header[8] = 1;              // One bit.
     header[9] = 0;              // Greyscale.
