@@ -134,7 +134,7 @@ internal sealed class HubNotifications
         try
         {
             // At most 384 rows are drawn. A longer print is cut short in the preview only.
-            var rows = LantaLin.Core.Printing.OneBitPng.Rows(png).Take(384).ToList();
+            var rows = OneBitPng.Rows(png).Take(384).ToList();
             Directory.CreateDirectory(Folder);
             // The file is named by print id, so a repeat for the same print overwrites it.
             var file = Path.Combine(Folder, $"waiting-{id}.png");

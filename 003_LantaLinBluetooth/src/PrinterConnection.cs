@@ -599,9 +599,7 @@ internal sealed class PrinterConnection : IDisposable
         Changed();
 
         // With no link there is nothing to refresh, and it is opened from the start.
-        var revived = current is not null && await current.RefreshAsync(cancellation);
-
-        var ok = revived;
+        var ok = current is not null && await current.RefreshAsync(cancellation);
         if (ok)
         {
             ok = await AskAsync(Commands.GetStatus(), 0xA1, StatusWait) is not null;

@@ -305,10 +305,7 @@ public sealed class HubAgent {
         // Arrived means not seen in the previous successful check-in. A print that drops off and
         // comes back counts as arrived again.
         var arrived = check.Waiting.Where(print => !knownWaiting.Contains(print.Id)).ToList();
-        var seen = new HashSet<string>();
-        foreach (var id in check.Waiting.Select(print => print.Id))
-            seen.Add(id);
-        knownWaiting = seen;
+        knownWaiting = check.Waiting.Select(print => print.Id).ToHashSet();
 
         await onEvent(new HubEvent.Waiting(check.Waiting, arrived));
         if (check.OtherPrinters is { } others)

@@ -71,7 +71,7 @@ public sealed class HubPairing
 
                 // A pending answer keeps the loop going; the local expiry is checked only after a
                 // failed question.
-                if (account != null) return new Outcome.Linked(account!);
+                if (account != null) return new Outcome.Linked(account);
             }
             catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
             {

@@ -39,7 +39,7 @@ internal abstract record MqttPacket
 
     public static byte[] Connect(string clientId, string username, string password, ushort keepAlive)
     {
-        var header = 0x10;                              // CONNECT
+        byte header = 0x10;                             // CONNECT
         var body   = new List<byte>();
         body.AddRange(Text("MQTT"));                    // protocol name
         body.Add(4);                                    // protocol level: 3.1.1
@@ -48,15 +48,15 @@ internal abstract record MqttPacket
         body.AddRange(Text(clientId));
         body.AddRange(Text(username));
         body.AddRange(Text(password));
-        return Packet((byte)header, body.ToArray());
+        return Packet(header, body.ToArray());
     }
 
     // One topic, requested at QoS 1.
     public static byte[] Subscribe(string topic, ushort packetId)
     {
-        var header = 0x82;                              // SUBSCRIBE, and the flags it is obliged to carry
+        byte header = 0x82;                             // SUBSCRIBE, and the flags it is obliged to carry
         var body   = UInt16(packetId).Concat(Text(topic)).Append((byte)1).ToArray();
-        return Packet((byte)header, body);
+        return Packet(header, body);
     }
 
     // Acknowledge a QoS 1 publish. PUBACK is 0x40 with the packet id as its only content.

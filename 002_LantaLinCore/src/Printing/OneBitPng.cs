@@ -99,9 +99,7 @@ public static class OneBitPng
       var stored = pictures.AsSpan((row * (RowBytes + 1)) + 1, RowBytes);
       // After the swap, up holds the decoded row above and past is overwritten with this row. Both
       // start zeroed, so the first row sees zeros above it.
-      var prior = past;
-      past = up;
-      up = prior;
+      (past, up) = (up, past);
 
       for(var column = 0; column < RowBytes; column++)
       {

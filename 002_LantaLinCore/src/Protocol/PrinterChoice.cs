@@ -17,10 +17,7 @@ public sealed class PrinterChoice<TId> where TId : notnull
     {
         // Copying into a new set means later changes to the caller's collection do not reach this
         // one, and duplicates collapse.
-        var set = new HashSet<TId>();
-        foreach (var each in kept ?? [])
-            set.Add(each);
-        this.kept = set;
+        this.kept = new HashSet<TId>(kept ?? []);
         // With nothing kept there is nothing to connect to, so adding starts at once.
         IsAdding = this.kept.Count == 0;
     }
